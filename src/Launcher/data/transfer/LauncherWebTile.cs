@@ -1,0 +1,7 @@
+namespace Launcher.data.transfer
+{
+    class LauncherWebTile : LauncherTile
+    {
+        public string? Url { get; set; }
+    }
+}

@@ -1,0 +1,36 @@
+using Azure;
+using Azure.Storage.Blobs;
+using Azure.Storage.Blobs.Models;
+using log4net;
+using System;
+using System.Net.Http;
+using System.Threading.Tasks;
+
+
+namespace Launcher.http;
+
+/// <summary>
+/// Lookup result...
+/// </summary>
+public enum BlobLookupStatus
+{
+    Found,
+    NotFound,
+    Inaccessible
+}
+
+public enum BlobDownloadStatus
+{
+    Downloaded,
+    NotFound,
+    Failed
+}
+
+/// <summary>
+/// Public functionality offered by the BlobStoreClient and by a cached file system (mock) blob store.
+/// </summary>
+interface IBlobStore
+{
+	Task<BlobLookup> LookupAsync(string blobPath);
+	Task DownloadToAsync(string blobPath, string targetFile, IProgress<long> progress);
+}
