@@ -45,7 +45,7 @@ namespace Launcher.util
         /// </param>
         /// <returns>created SolidColorBrush</returns>
         /// <exception cref="ApplicationException">if defaultColorResoure is not found</exception>
-        public static SolidColorBrush BrushFromHexValue(string hexColor, string defaultColorResouce)
+        public static SolidColorBrush BrushFromHexValue(string hexColor, string defaultColorResouce = "default-tile-fg")
         {
             if (hexColor != null)
             {

@@ -1,5 +1,4 @@
 using Launcher.authentication;
-using Launcher.data.configuration;
 using Launcher.data.persistent;
 using Launcher.util;
 using log4net;

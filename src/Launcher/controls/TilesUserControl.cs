@@ -7,7 +7,6 @@ using Launcher.data.transfer;
 using Launcher.http;
 using Launcher.Properties;
 using Launcher.util;
-using Launcher.windows.dialogs;
 using System;
 using System.Collections.Generic;
 using System.Threading;

@@ -179,8 +179,8 @@ internal class BlobDownloader
             {
                 log.ErrorFormat("Could not find {0} \"{1}\" in blob store {2}", description, blobPath, store);
                 return new BlobDownloadResult(lookup.Status == BlobLookupStatus.NotFound
-                    ? BlobDownloadStatus.NoBlob
-                    : BlobDownloadStatus.Unavailable, null);
+                    ? BlobDownloadStatus.NotFound
+                    : BlobDownloadStatus.Failed, null);
             }
 
             var tempDownloadFile = CreateTempFile();

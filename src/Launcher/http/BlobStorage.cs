@@ -25,12 +25,3 @@ public enum BlobDownloadStatus
     NotFound,
     Failed
 }
-
-/// <summary>
-/// Public functionality offered by the BlobStoreClient and by a cached file system (mock) blob store.
-/// </summary>
-interface IBlobStore
-{
-	Task<BlobLookup> LookupAsync(string blobPath);
-	Task DownloadToAsync(string blobPath, string targetFile, IProgress<long> progress);
-}

@@ -10,7 +10,6 @@ using System.Text.Json;
 using System.IO;
 using System.Text;
 using System.Security.Cryptography.X509Certificates;
-using Version = Launcher.setup.Version;
 using Launcher.http;
 using Launcher.data.transfer;
 using Launcher.data.fonts;

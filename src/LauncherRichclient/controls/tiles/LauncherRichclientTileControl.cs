@@ -1,6 +1,5 @@
 using Launcher.authentication;
 using Launcher.controls.dialogs;
-using Launcher.data.controls;
 using Launcher.data.enums;
 using Launcher.data.events;
 using Launcher.data.fonts;
@@ -8,6 +7,7 @@ using Launcher.data.persistent;
 using Launcher.data.transfer;
 using Launcher.http;
 using Launcher.util;
+using Launcher.util.process;
 using log4net;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
@@ -47,6 +47,19 @@ namespace Launcher.controls.tiles
             this.tileConfig = tileConfig;
             this.cancellationToken = cancellationToken;
             this.thirdPartySoftwareList = thirdPartySoftwareList;
+        }
+
+        /// <summary>
+        /// async init method to initialize the specific tile
+        /// </summary>
+        public override async Task Init()
+        {
+            Click += LauncherTileClicked;
+            ContextMenuOpening += LauncherRichclientTileControl_ContextMenuOpening;
+            PrepareContextMenu();
+            pendingFontsInstallation = await DetectFontsState();
+            pendingThirdPartySoftwareList = await DetectThirdPartySoftwareState();
+            await UpdateRichclientState();
         }
 
         private async void LauncherTileClicked(object sender, RoutedEventArgs e)
@@ -1196,7 +1209,7 @@ namespace Launcher.controls.tiles
             }
 
             string recommendedVersion = tileConfig.AllowedXmaxVersions[0];
-            XmaxLicenseInfo licenseInfo = await LauncherHttpClient.GetXmaxLicenseInfo(recommendedVersion, OidcUserAuthentication.Instance.AccessToken);
+            XmaxLicenseInfoResult licenseInfo = await LauncherHttpClient.GetXmaxLicenseInfo(recommendedVersion, OidcUserAuthentication.Instance.AccessToken);
             bool hasValidLicense = licenseInfo != null;
             string containerMessage = string.Format(hasValidLicense ? Properties.Resources.ForceReInstallXmaxText : Properties.Resources.ForceReInstallXmaxTextNoLicense, recommendedVersion);
             bool promptResult = await LauncherDialogs.Instance.ShowConfirmDialog(Properties.Resources.ForceReInstallXmaxMenuItem, containerMessage);

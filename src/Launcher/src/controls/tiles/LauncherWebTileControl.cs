@@ -78,13 +78,13 @@ namespace Launcher.controls.tiles
             catch (UriFormatException e)
             {
                 log.Error(e.Message);
-                LauncherDialogs.Instance.ShowErrorMessage(Resources.WebTileUrlIncorrectTitle, string.Format(Resources.WebTileUrlIncorrectText, url), false);
+                LauncherDialogs.Instance.ShowErrorMessage(Properties.Resources.WebTileUrlIncorrectTitle, string.Format(Properties.Resources.WebTileUrlIncorrectText, url), false);
                 return false;
             }
             catch (ArgumentNullException e)
             {
                 log.Error(e.Message);
-                LauncherDialogs.Instance.ShowErrorMessage(Resources.WebTileUrlMissingTitle, string.Format(Resources.WebTileUrlMissingText, url), false);
+                LauncherDialogs.Instance.ShowErrorMessage(Properties.Resources.WebTileUrlMissingTitle, string.Format(Properties.Resources.WebTileUrlMissingText, url), false);
                 return false;
             }
         }
@@ -99,7 +99,7 @@ namespace Launcher.controls.tiles
             // copy url to clipboard
             MenuItem copyUrlMenuItem = new MenuItem
             {
-                Header = Resources.CopyUrlMenuItem,
+                Header = Properties.Resources.CopyUrlMenuItem,
                 FontSize = LauncherConstants.DEFAULT_FONT_SIZE
             };
             copyUrlMenuItem.Click += (_, _) =>
