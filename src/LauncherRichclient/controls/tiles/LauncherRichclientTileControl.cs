@@ -983,7 +983,7 @@ namespace Launcher.controls.tiles
                 Content = GenerateWorkingIndicator(string.Format(Properties.Resources.InstallingThirdPartySoftwareText, currentSoftwareId));
             };
             cancellationToken.ThrowIfCancellationRequested();
-            var installationsResult = await installer.InstallThirdPartySoftware(thirdPartySoftwareList);
+            var installationsResult = await installer.InstallThirdPartySoftware(softwareToInstall);
 
             installationsResult.ForEach(installation => LauncherState.Instance.AddOrUpdateThirdPartySoftwareInstallation(installation));
             cancellationToken.ThrowIfCancellationRequested();
