@@ -18,6 +18,11 @@ namespace Launcher
         {
             base.OnStartup(e);
             ConfigureLogging();
+            DispatcherUnhandledException += (sender, args) =>
+            {
+                log.Error("Unhandled error", args.Exception);
+                args.Handled = true;
+            };
             log.InfoFormat("Starting DORDAVIO Launcher {0}", TileUtils.GetLauncherVersion());
             new MainWindow().Show();
         }

@@ -31,7 +31,7 @@ namespace Launcher.util.process
             };
             if (hasCmd)
             {
-                startInfo.Arguments = $"/s /c \"{command}\"";
+                startInfo.Arguments = $"/s /c \"cd /d \"{workingDirectory}\" && {command}\"";
             }
             else
             {
