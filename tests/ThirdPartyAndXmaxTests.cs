@@ -91,5 +91,6 @@ public class ThirdPartyAndXmaxTests(CosimaServerFixture cosima)
         var exception = await Assert.ThrowsAsync<LoadingXmaxLicenseException>(() => LauncherHttpClient.GetXmaxLicense("10.0.2", token));
         Assert.Equal(string.Format(Properties.Resources.ErrorWhileLoadingXmaxLicenseNotFoundText, "10.0.2"), exception.Message);
         Assert.Null(await LauncherHttpClient.GetXmaxLicenseInfo("10.0.2", token));
+        await Assert.ThrowsAsync<ResourceAccessNotAllowedException>(() => LauncherHttpClient.GetXmaxLicense("10.0.2", "expired"));
     }
 }

@@ -35,6 +35,7 @@ public class TilesAndDownloadTests(CosimaServerFixture cosima)
     public async Task TilesNeedAnAccessToken()
     {
         await Assert.ThrowsAsync<LoadingTilesException>(() => LauncherHttpClient.GetLauncherTiles(cosima.CosimaUrl + "/launcherTiles?lang=en", ""));
+        await Assert.ThrowsAsync<ResourceAccessNotAllowedException>(() => LauncherHttpClient.GetLauncherTiles(cosima.CosimaUrl + "/launcherTiles?lang=en", "expired"));
     }
 
     [Fact]

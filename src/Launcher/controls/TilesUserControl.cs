@@ -160,6 +160,10 @@ namespace Launcher.controls
                     LauncherDialogs.Instance.ShowErrorMessage(Launcher.Properties.Resources.ErrorWhileLoadingTilesTitle, ex.Message, true);
                 }
             }
+            catch (ResourceAccessNotAllowedException)
+            {
+                mainWindow.Reset();
+            }
 
             return null;
         }

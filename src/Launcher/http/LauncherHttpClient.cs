@@ -205,6 +205,11 @@ namespace Launcher.http
                         throw new LoadingTilesException(Resources.ErrorWhileLoadingTilesInternalServerErrorText);
                     }
 
+                    if (response.StatusCode is HttpStatusCode.Forbidden or HttpStatusCode.Unauthorized)
+                    {
+                        throw new HttpRequestException(response.ReasonPhrase, null, response.StatusCode);
+                    }
+
                     JsonSerializerOptions options = new JsonSerializerOptions()
                     {
                         PropertyNameCaseInsensitive = true
@@ -288,6 +293,11 @@ namespace Launcher.http
                         throw new LoadingXmaxLicenseException(Resources.ErrorWhileLoadingXmaxLicenseInternalServerErrorText);
                     }
 
+                    if (response.StatusCode is HttpStatusCode.Forbidden or HttpStatusCode.Unauthorized)
+                    {
+                        throw new HttpRequestException(response.ReasonPhrase, null, response.StatusCode);
+                    }
+
                     try
                     {
                         var result = await response.Content.ReadFromJsonAsync<XmaxLicenseResult>();
@@ -341,7 +351,7 @@ namespace Launcher.http
                 if (response != null)
                 {
 
-                    if (new List<HttpStatusCode> { HttpStatusCode.BadRequest, HttpStatusCode.NotFound, HttpStatusCode.InternalServerError }.Contains(response.StatusCode))
+                    if (new List<HttpStatusCode> { HttpStatusCode.BadRequest, HttpStatusCode.Unauthorized, HttpStatusCode.Forbidden, HttpStatusCode.NotFound, HttpStatusCode.InternalServerError }.Contains(response.StatusCode))
                     {
                         log.ErrorFormat("ResponseMessage StatusCode {0}", response.StatusCode);
                         return null;

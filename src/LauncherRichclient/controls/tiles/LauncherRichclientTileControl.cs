@@ -1125,7 +1125,7 @@ namespace Launcher.controls.tiles
             {
                 xmaxLicenseResult = await LauncherHttpClient.GetXmaxLicense(targetVersion, OidcUserAuthentication.Instance.AccessToken);
             }
-            catch (LoadingXmaxLicenseException e)
+            catch (Exception e) when (e is LoadingXmaxLicenseException or ResourceAccessNotAllowedException)
             {
                 log.Error(e.Message);
                 if (reportLicenseMissing)
