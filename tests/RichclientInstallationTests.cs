@@ -64,7 +64,7 @@ public class RichclientInstallationTests
     }
 
     [Fact]
-    public async Task AZipBombIsNotUnpacked()
+    public async Task AnArchiveThatCannotBeUnpackedGivesNoPath()
     {
         string zipFile = Path.Combine(TestEnvironment.DataDirectory, "bomb.zip");
         using (ZipArchive zip = ZipFile.Open(zipFile, ZipArchiveMode.Create))
@@ -73,8 +73,12 @@ public class RichclientInstallationTests
             entry.Write(new byte[10_000_000]);
         }
 
-        string path = await ZipUtils.ExtractZip(zipFile, Paths.GetInstallationPath("BOMB"));
+        Assert.Null(await ZipUtils.ExtractZip(zipFile, Paths.GetInstallationPath("BOMB")));
+        Assert.False(Directory.Exists(Paths.GetInstallationPath("BOMB")));
 
-        Assert.False(Directory.Exists(path));
+        string occupied = Path.Combine(TestEnvironment.DataDirectory, "occupied");
+        File.WriteAllText(occupied, "no archive");
+        Assert.Null(await ZipUtils.ExtractZip(CreateRichclientZip(), occupied));
+        Assert.Null(await ZipUtils.ExtractZip(occupied, Paths.GetInstallationPath("DAMAGED")));
     }
 }

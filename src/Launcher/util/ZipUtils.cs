@@ -18,7 +18,7 @@ namespace Launcher.util
         /// </summary>
         /// <param name="zipFilePath">The ZIP file to be extracted.</param>
         /// <param name="extractPath">The target directory of the extraction.</param>
-        /// <returns>The target directory of the extracted files.</returns>
+        /// <returns>The target directory of the extracted files, or null if they could not be extracted.</returns>
         public static async Task<string> ExtractZip(string zipFilePath, string extractPath)
         {
             if (Directory.Exists(extractPath))
@@ -39,22 +39,29 @@ namespace Launcher.util
 
             try
             {
-                await Task.Factory.StartNew(() =>
+                bool extracted = await Task.Factory.StartNew(() =>
                 {
                     // NOTE: We should consider the case where the download file is faulty (or the server malicious).
                     if (IsZipFileSafe(zipFilePath))
                     {
                         ZipFile.ExtractToDirectory(zipFilePath, extractPath, true);
+                        return true;
                     }
                     else
                     {
                         log.Error("Downloaded ZIP file is potentially malicious. The file was not extracted.");
+                        return false;
                     }
                 });
+                if (!extracted)
+                {
+                    return null;
+                }
             }
-            catch (IOException e)
+            catch (Exception e) when (e is IOException or InvalidDataException)
             {
                 log.Error($"Could not extract {zipFilePath} to richclient directory '{extractPath}'", e);
+                return null;
             }
 
             log.InfoFormat("Unzipped \"{0}\" to \"{1}\"", zipFilePath, extractPath);

@@ -32,8 +32,7 @@ namespace Launcher.data.fonts
             string tempDir = Path.Join(Path.GetTempPath(), "launcher-fonts-" + Path.GetRandomFileName());
             try
             {
-                await ZipUtils.ExtractZip(zipFilePath, tempDir);
-                if (!Directory.Exists(tempDir))
+                if (await ZipUtils.ExtractZip(zipFilePath, tempDir) == null)
                 {
                     log.ErrorFormat("No fonts could be unpacked from '{0}'", zipFilePath);
                     return new List<FontInstallInfo>();

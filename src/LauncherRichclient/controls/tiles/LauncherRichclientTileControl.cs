@@ -335,6 +335,12 @@ namespace Launcher.controls.tiles
                     Content = GenerateWorkingIndicator(Properties.Resources.ExtractingText);
                     cancellationToken.ThrowIfCancellationRequested();
                     var extractPath = await ExtractCosimaZip(blobInfo.DownloadPath);
+                    if (extractPath == null)
+                    {
+                        await UpdateRichclientState();
+                        LauncherDialogs.Instance.ShowErrorMessage(Properties.Resources.RichclientDownloadFailedTitle, Properties.Resources.RichclientDownloadFailedText);
+                        return;
+                    }
 
                     cancellationToken.ThrowIfCancellationRequested();
                     PatchConnectionSettings(extractPath);
@@ -1091,6 +1097,12 @@ namespace Launcher.controls.tiles
                     Content = GenerateWorkingIndicator(Properties.Resources.InstallingXmaxText);
                     cancellationToken.ThrowIfCancellationRequested();
                     var extractPath = await ExtractXMAXZip(download.Info.DownloadPath);
+                    if (extractPath == null)
+                    {
+                        await UpdateRichclientState();
+                        LauncherDialogs.Instance.ShowErrorMessage(Properties.Resources.XmaxDownloadFailedTitle, Properties.Resources.XmaxDownloadFailedText);
+                        return;
+                    }
 
                     cancellationToken.ThrowIfCancellationRequested();
                     await DownloadXmaxLicense(tileConfig.AllowedXmaxVersions[0], extractPath, reportLicenseMissing);
