@@ -25,6 +25,10 @@ public class LauncherStateTests
             }
 
             Assert.Equal(["https://b/cmsweb", "https://c/cmsweb"], state.GetKnownServers().Select(server => server.Url));
+
+            state.KnownCosimaServers.Clear();
+            state.AdvancedSettings.MaxNumberCosimaServerEntries = 0;
+            state.AddKnownServer("https://a/cmsweb");
         }
         finally
         {

@@ -253,7 +253,7 @@ namespace Launcher.data.persistent
                 }
                 else
                 {
-                    if (KnownCosimaServers.Count >= AdvancedSettings.MaxNumberCosimaServerEntries)
+                    if (KnownCosimaServers.Count > 0 && KnownCosimaServers.Count >= AdvancedSettings.MaxNumberCosimaServerEntries)
                     {
                         log.DebugFormat("There are more than {0} known servers, removing least recently used", AdvancedSettings.MaxNumberCosimaServerEntries);
                         KnownCosimaServers.RemoveAt(KnownCosimaServers.Count - 1);
