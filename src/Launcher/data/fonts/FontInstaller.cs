@@ -191,8 +191,8 @@ namespace Launcher.data.fonts
 
             string batchFile = Path.GetTempPath() + "installFonts.bat";
             File.WriteAllText(batchFile, string.Concat(toInstall.Select(font =>
-                $"copy /Y \"{font.TempFontFilePath}\" \"{Path.Join(systemFonts, font.FontFileName)}\"\n"
-                + $"reg add \"HKLM\\{LauncherConstants.FONTS_REGISTRY_KEY}\" /v \"{font.RegistryKey}\" /t REG_SZ /d \"{font.FontFileName}\" /f\n"))
+                $"copy /Y {BatchQuoted(font.TempFontFilePath)} {BatchQuoted(Path.Join(systemFonts, font.FontFileName))}\n"
+                + $"reg add \"HKLM\\{LauncherConstants.FONTS_REGISTRY_KEY}\" /v {BatchQuoted(font.RegistryKey)} /t REG_SZ /d {BatchQuoted(font.FontFileName)} /f\n"))
                 + "exit");
             ProcessStartInfo startInfo = new ProcessStartInfo()
             {
@@ -226,6 +226,14 @@ namespace Launcher.data.fonts
                     font.Status = FontInstallStatus.NOT_INSTALLED;
                 }
             }
+        }
+
+        /// <summary>
+        /// Quotes a value for a batch file: cmd.exe sees it as one quoted text, with no variable or line break.
+        /// </summary>
+        private static string BatchQuoted(string value)
+        {
+            return "\"" + value.Replace("%", "%%").Replace("\"", "\"\"").Replace("\r", "").Replace("\n", "") + "\"";
         }
     }
 }
