@@ -35,7 +35,15 @@ namespace Launcher.util.process
             Process[] processesByName = Process.GetProcessesByName(processName.ToLower());
             return processesByName.ToList().Find(p =>
             {
-                string pdir = p.MainModule?.FileName;
+                string pdir;
+                try
+                {
+                    pdir = p.MainModule?.FileName;
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                    return false;
+                }
                 if (string.IsNullOrWhiteSpace(pdir))
                 {
                     return false;

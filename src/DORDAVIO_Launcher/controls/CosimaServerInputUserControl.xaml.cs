@@ -163,6 +163,7 @@ namespace Launcher.controls
             if (e.Key == Key.Enter)
             {
                 this.SubmitButton.Focus();
+                ProxySettingsControll.Persist();
                 HandleCosimaServerUrl(this.CosimaServerUrlInput.Text, mainWindow);
             }
         }

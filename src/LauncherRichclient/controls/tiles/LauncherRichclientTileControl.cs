@@ -706,7 +706,7 @@ namespace Launcher.controls.tiles
             {
                 semanticVersion = new Version(installedVersion);
             }
-            catch (FormatException)
+            catch (Exception e) when (e is FormatException or ArgumentException)
             {
                 semanticVersion = new Version(installedVersion + ".0");
             }
