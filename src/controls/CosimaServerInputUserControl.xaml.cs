@@ -154,7 +154,7 @@ namespace Launcher.controls
 
         private void SubmitButton_Click(object sender, RoutedEventArgs e)
         {
-            ProxySettingsControll.Persist();
+            ProxySettingsControl.Persist();
             HandleCosimaServerUrl(this.CosimaServerUrlInput.Text, mainWindow);
         }
 
@@ -163,7 +163,7 @@ namespace Launcher.controls
             if (e.Key == Key.Enter)
             {
                 this.SubmitButton.Focus();
-                ProxySettingsControll.Persist();
+                ProxySettingsControl.Persist();
                 HandleCosimaServerUrl(this.CosimaServerUrlInput.Text, mainWindow);
             }
         }

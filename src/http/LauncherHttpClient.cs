@@ -31,7 +31,7 @@ namespace Launcher.http
         public static HttpClient HttpClient => httpClient;
         static LauncherHttpClient()
         {
-            httpClient = CreatetHttpClient();
+            httpClient = CreateHttpClient();
             LauncherState.Instance.PropertyChanged += (_, property) =>
             {
                 if (property.PropertyName == nameof(LauncherState.ProxySettings))
@@ -43,11 +43,11 @@ namespace Launcher.http
 
         public static void InitHttpClient()
         {
-            httpClient = CreatetHttpClient();
+            httpClient = CreateHttpClient();
             HttpClientChanged?.Invoke(null, EventArgs.Empty);
         }
 
-        public static HttpClient CreatetHttpClient()
+        public static HttpClient CreateHttpClient()
         {
             httpClient = new HttpClient(new HttpClientHandler
             {
@@ -142,7 +142,7 @@ namespace Launcher.http
                     return "";
                 }
 
-                return handle(response);
+                return GetErrorMarker(response);
             }
 
             var configValue = await response.Content.ReadAsStringAsync();
@@ -156,7 +156,7 @@ namespace Launcher.http
             
         }
 
-        private static string handle(HttpResponseMessage response)
+        private static string GetErrorMarker(HttpResponseMessage response)
         {
             return response.StatusCode == HttpStatusCode.ProxyAuthenticationRequired
                 ? LauncherConstants.ERROR_PROXY_SERVER_AUTHENTIFICATION_REQUIRED

@@ -28,7 +28,7 @@ namespace Launcher.util
 
         public async Task<List<ThirdPartySoftware>> ObtainPendingThirdPartySoftware(List<ThirdPartySoftware> softwareDefinitions)
         {
-            List<ThirdPartySoftware> successfulInstallations = new List<ThirdPartySoftware>();
+            List<ThirdPartySoftware> pendingSoftware = new List<ThirdPartySoftware>();
             foreach (ThirdPartySoftware software in softwareDefinitions)
             {
                 CheckForCancellation();
@@ -47,9 +47,9 @@ namespace Launcher.util
                     log.InfoFormat("Software {0} is already installed", software.Id);
                     continue;
                 }
-                successfulInstallations.Add(software);
+                pendingSoftware.Add(software);
             }
-            return successfulInstallations;
+            return pendingSoftware;
         }
 
         public async Task<List<ThirdPartyInstallation>> InstallThirdPartySoftware(List<ThirdPartySoftware> softwareDefinitions)

@@ -286,7 +286,7 @@ namespace Launcher.controls.tiles
             string executableName = FindRichclientExecutableName(oldRichclientFullPath);
             if (executableName != null)
             {
-                if (ProcessUtils.ObtainProcessOfExectuable($"{oldRichclientFullPath}{Path.DirectorySeparatorChar}{executableName}") != null)
+                if (ProcessUtils.ObtainProcessOfExecutable($"{oldRichclientFullPath}{Path.DirectorySeparatorChar}{executableName}") != null)
                 {
                     currentState = RichclientState.UPDATE_AVAILABLE;
                     LauncherDialogs.Instance.ShowRichclientRunningWarning(currentState);
@@ -430,7 +430,7 @@ namespace Launcher.controls.tiles
                 string executableName = FindRichclientExecutableName(richclientFullPath);
 
                 if (executableName != null
-                && ProcessUtils.ObtainProcessOfExectuable($"{richclientFullPath}{Path.DirectorySeparatorChar}{executableName}") != null)
+                && ProcessUtils.ObtainProcessOfExecutable($"{richclientFullPath}{Path.DirectorySeparatorChar}{executableName}") != null)
                 {
                     return true;
                 }
@@ -453,7 +453,7 @@ namespace Launcher.controls.tiles
             }
 
             Process process;
-            if ((process = ProcessUtils.ObtainProcessOfExectuable($"{richclientFullPath}{Path.DirectorySeparatorChar}{executableName}")) != null)
+            if ((process = ProcessUtils.ObtainProcessOfExecutable($"{richclientFullPath}{Path.DirectorySeparatorChar}{executableName}")) != null)
             {
                 /* richclient is currently running, try to give focus to its process window */
                 log.InfoFormat("{0} in {1} already running as process {2}", executableName, richclientFullPath, process.Id);

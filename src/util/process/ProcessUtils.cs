@@ -21,7 +21,7 @@ namespace Launcher.util.process
         [DllImport("User32.dll")]
         private static extern Boolean IsIconic(IntPtr handle);
 
-        public static Process ObtainProcessOfExectuable(string executableFullPath)
+        public static Process ObtainProcessOfExecutable(string executableFullPath)
         {
             string executableFile = Path.GetFileName(executableFullPath);
             string dir = Path.GetDirectoryName(executableFullPath);
@@ -35,20 +35,20 @@ namespace Launcher.util.process
             Process[] processesByName = Process.GetProcessesByName(processName.ToLower());
             return processesByName.ToList().Find(p =>
             {
-                string pdir;
+                string processFilePath;
                 try
                 {
-                    pdir = p.MainModule?.FileName;
+                    processFilePath = p.MainModule?.FileName;
                 }
                 catch (System.ComponentModel.Win32Exception)
                 {
                     return false;
                 }
-                if (string.IsNullOrWhiteSpace(pdir))
+                if (string.IsNullOrWhiteSpace(processFilePath))
                 {
                     return false;
                 }
-                return pdir.StartsWith(dir, StringComparison.InvariantCultureIgnoreCase);
+                return processFilePath.StartsWith(dir, StringComparison.InvariantCultureIgnoreCase);
             });
         }
 
@@ -66,7 +66,7 @@ namespace Launcher.util.process
 
         public static bool IsExecutableRunning(string executableFullPath)
         {
-            return ObtainProcessOfExectuable(executableFullPath) != null;
+            return ObtainProcessOfExecutable(executableFullPath) != null;
         }
 
         public static void BringProcessToFront(Process process)
