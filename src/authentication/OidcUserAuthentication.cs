@@ -237,8 +237,7 @@ internal class OidcUserAuthentication : IUserAuthentication
 		if (oidcClient != null)
 		{
 			// read response and complete login handling with response
-			LoginResult currentLogin = await oidcClient.ProcessResponseAsync(accessCode, authorizeState);
-			CurrentLogin = currentLogin;
+			CurrentLogin = await oidcClient.ProcessResponseAsync(accessCode, authorizeState);
 
 			if (!CurrentLogin.IsError)
 			{

@@ -31,8 +31,7 @@ internal class AzureBlobStore : IBlobStore
     {
         try
         {
-            var r = await Client(blobPath).GetPropertiesAsync();
-            var properties = r.Value;
+            var properties = (await Client(blobPath).GetPropertiesAsync()).Value;
             var contentHash = properties.ContentHash is { Length: > 0 }
                 ? System.Convert.ToBase64String(properties.ContentHash)
                 : null;

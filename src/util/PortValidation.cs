@@ -1,6 +1,7 @@
 using Launcher.Properties;
 
 using System.Globalization;
+using System.Net;
 using System.Windows.Controls;
 
 namespace Launcher.util
@@ -19,7 +20,7 @@ namespace Launcher.util
 
             if (int.TryParse(input, out int result))
             {
-                if (0 < result && result <= 65535)
+                if (0 < result && result <= IPEndPoint.MaxPort)
                 {
                     return ValidationResult.ValidResult;
                 }

@@ -26,10 +26,9 @@ namespace Launcher.util
         /// </summary>
         public static double MeasureTextSize(string text, string font, double fontSize)
         {
-            var ftSize = Math.Ceiling(new FormattedText(text, System.Globalization.CultureInfo.CurrentCulture,
+            return Math.Ceiling(new FormattedText(text, System.Globalization.CultureInfo.CurrentCulture,
                 FlowDirection.LeftToRight, new Typeface(font), fontSize, Brushes.Black,
                 new NumberSubstitution(), 1).Width);
-            return ftSize;
         }
 
         /// <summary>
@@ -73,7 +72,7 @@ namespace Launcher.util
             bitmapImage.StreamSource = memStream;
             bitmapImage.EndInit();
 
-            return new Image { Width = 50, Height = 50, Source = bitmapImage };
+            return new Image { Width = LauncherConstants.DEFAULT_WIDTH_ICON, Height = LauncherConstants.DEFAULT_HEIGHT_ICON, Source = bitmapImage };
         }
 
         /// <summary>

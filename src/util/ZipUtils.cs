@@ -105,7 +105,7 @@ namespace Launcher.util
                                 TotalUncompressedBytesExtracted += IterationBytesRead; // Used for total resources tracking.
 
                                 // If that is highly suspicious, we KNOW at that point, we'll just stop trying to extract it and flag it as malicious.
-                                if (CompressedZipEntry.CompressedLength != 0 && ((double)BytesScanned / (double)CompressedZipEntry.CompressedLength) > MaxCompressionRatio)
+                                if (CompressedZipEntry.CompressedLength != 0 && ((double)BytesScanned / CompressedZipEntry.CompressedLength) > MaxCompressionRatio)
                                 {
                                     log.ErrorFormat("Ratio between compressed and uncompressed data is highly suspicious in entry '{0}' of '{1}', looks like a Zip Bomb Attack", CompressedZipEntry.Name, zipFilePath);
                                     return false;

@@ -1,6 +1,7 @@
 using log4net;
 using Launcher.data.persistent;
 using Launcher.http;
+using Launcher.util;
 using MahApps.Metro.SimpleChildWindow;
 using Microsoft.Win32;
 using System;
@@ -64,7 +65,7 @@ namespace Launcher.controls.dialogs
                 var filePathTextBox = new TextBox()
                 {
                     IsEnabled = false,
-                    FontSize = 14,
+                    FontSize = LauncherConstants.DEFAULT_FONT_SIZE,
                     TextWrapping = TextWrapping.NoWrap,
                     Text = Properties.Resources.UpdateLicenseFilePathPlaceholder,
                     HorizontalAlignment = HorizontalAlignment.Stretch

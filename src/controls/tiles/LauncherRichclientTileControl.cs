@@ -674,12 +674,11 @@ namespace Launcher.controls.tiles
 
             try
             {
-                var config = tileConfig;
                 (string blobName, string contentHash) = await GetFontFileBlobNameAndHash();
                 if (blobName != null && contentHash != null && !LauncherState.Instance.AreFontsInstalled(contentHash))
                 {
-                    DateTime? lastModified = await BlobDownloader.GetLastModified(blobName, config);
-                    return new FontsInstallation((config.BlobSasUrl ?? "").Split('?')[0], blobName, contentHash, lastModified);
+                    DateTime? lastModified = await BlobDownloader.GetLastModified(blobName, tileConfig);
+                    return new FontsInstallation((tileConfig.BlobSasUrl ?? "").Split('?')[0], blobName, contentHash, lastModified);
                 }
             }
             catch (Exception e)
@@ -692,10 +691,9 @@ namespace Launcher.controls.tiles
 
         private async Task<(string, string)> GetFontFileBlobNameAndHash()
         {
-            LauncherRichclientTile config = tileConfig;
             // targeted font file name: fonts-major.minor.zip as in fonts-18.0.zip
             // find out major.minor from project.version
-            string installedVersion = config.ProjectVersion;
+            string installedVersion = tileConfig.ProjectVersion;
             if (installedVersion.EndsWith("-SNAPSHOT"))
             {
                 installedVersion = installedVersion.Split("-")[0];
@@ -715,13 +713,13 @@ namespace Launcher.controls.tiles
             int minor = semanticVersion.Minor >= 5 ? 5 : 0;
             var versionCut = semanticVersion.Major + "." + minor;
             string blobName = "fonts-" + versionCut + ".zip";
-            string contentHash = await BlobDownloader.GetContentHash(blobName, config);
+            string contentHash = await BlobDownloader.GetContentHash(blobName, tileConfig);
 
             if (contentHash == null)
             {
                 log.InfoFormat("Could not obtain font file '{0}' from store. Trying fallback fonts file 'fonts.zip'", blobName);
                 blobName = "fonts.zip";
-                contentHash = await BlobDownloader.GetContentHash(blobName, config);
+                contentHash = await BlobDownloader.GetContentHash(blobName, tileConfig);
             }
 
             if (contentHash != null)
@@ -859,15 +857,14 @@ namespace Launcher.controls.tiles
 
         private async Task ForceInstallFontsAsSystemFonts()
         {
-            var config = tileConfig;
             (string blobName, string contentHash) = await GetFontFileBlobNameAndHash();
             if (blobName == null || contentHash == null)
             {
                 log.Info("There is no font file in store to install");
                 return;
             }
-            DateTime? lastModified = await BlobDownloader.GetLastModified(blobName, config);
-            pendingFontsInstallation = new FontsInstallation((config.BlobSasUrl ?? "").Split('?')[0], blobName, contentHash, lastModified);
+            DateTime? lastModified = await BlobDownloader.GetLastModified(blobName, tileConfig);
+            pendingFontsInstallation = new FontsInstallation((tileConfig.BlobSasUrl ?? "").Split('?')[0], blobName, contentHash, lastModified);
             var blobInfo = await DownloadPendingFontFile();
             cancellationToken.ThrowIfCancellationRequested();
             currentState = RichclientState.INSTALLING;

@@ -97,8 +97,7 @@ namespace Launcher.controls.tiles {
             String result = titleText;
             while (TileUtils.MeasureTextSize(result, FontFamily.ToString(), TitleFontSize) > (Width - LauncherConstants.TITLE_PADDING_HORIZONTAL))
             {
-                int l = result.Length;
-                result = result.Substring(0, l - 4) + "...";
+                result = result.Substring(0, result.Length - 4) + "...";
             }
 
             ToolTip = titleText == result ? null : titleText;
