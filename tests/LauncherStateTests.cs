@@ -52,6 +52,7 @@ public class LauncherStateTests
 
         Assert.False(Directory.Exists(installation));
         Assert.DoesNotContain(state.GetKnownServers(), server => server.Url == url);
+        Assert.False(state.InstalledRichclients.ContainsKey(url));
         state.InstalledRichclients.Remove(url);
     }
 

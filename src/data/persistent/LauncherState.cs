@@ -285,6 +285,7 @@ namespace Launcher.data.persistent
                         var path = Paths.GetInstallationPath(installationHash);
                         if (Directory.Exists(path))
                             Directory.Delete(path, true);
+                        InstalledRichclients.Remove(knownCosimaServer.Url);
                     }
                     catch (Exception e)
                     {
