@@ -64,6 +64,11 @@ public class ThirdPartyAndXmaxTests(CosimaServerFixture cosima)
         Assert.Equal(await BlobDownloader.GetETag(tool), installation.DownloadFileEtag);
         Assert.Equal(tool.UninstallCommand, installation.UninstallCommand);
         Assert.True(File.Exists(Path.Combine(toolFolder, "installed.txt")));
+
+        byte[] content = File.ReadAllBytes(Path.Combine(toolFolder, "tool.zip"));
+        Assert.Null(await new BlobDownloader().DownloadThirdPartySoftware(tool, Path.Combine(toolFolder, "missing")));
+        Assert.DoesNotContain(new DirectoryInfo(Path.GetTempPath()).EnumerateFiles(),
+            file => file.Length == content.Length && File.ReadAllBytes(file.FullName).SequenceEqual(content));
     }
 
     [Fact]

@@ -171,6 +171,7 @@ internal class BlobDownloader
 
     private async Task<BlobDownloadResult> Download(IBlobStore store, string blobPath, string downloadPath, string description)
     {
+        string? tempDownloadFile = null;
         try
         {
             log.DebugFormat("Downloading {0} \"{1}\" from {2}", description, blobPath, store);
@@ -183,7 +184,7 @@ internal class BlobDownloader
                     : BlobDownloadStatus.Failed, null);
             }
 
-            var tempDownloadFile = CreateTempFile();
+            tempDownloadFile = CreateTempFile();
             await store.DownloadToAsync(blobPath, tempDownloadFile, CreateProgressHandler(lookup.Metadata.ContentLength));
             log.InfoFormat("Downloaded {0} to \"{1}\"", description, tempDownloadFile);
 
@@ -201,6 +202,11 @@ internal class BlobDownloader
         {
             log.Error("Downloading " + description + " from blob store \"" + store + "\" failed", e);
             return new BlobDownloadResult(BlobDownloadStatus.Failed, null);
+        }
+        finally
+        {
+            if (tempDownloadFile != null)
+                File.Delete(tempDownloadFile);
         }
     }
 
