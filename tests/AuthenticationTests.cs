@@ -93,6 +93,16 @@ public class AuthenticationTests(CosimaServerFixture cosima)
             }
             Assert.NotEqual(firstToken, OidcUserAuthentication.Instance.AccessToken);
             Assert.True(OidcUserAuthentication.Instance.IsAccessTokenValid());
+
+            // a refresh that throws counts as failed: after three of them the timer stops
+            await Task.Delay(200);
+            string refreshToken = OidcUserAuthentication.Instance.RefreshToken;
+            OidcUserAuthentication.Instance.RefreshToken = "";
+            await Task.Delay(4500);
+            OidcUserAuthentication.Instance.RefreshToken = refreshToken;
+            string lastToken = OidcUserAuthentication.Instance.AccessToken;
+            await Task.Delay(2500);
+            Assert.Equal(lastToken, OidcUserAuthentication.Instance.AccessToken);
         }
         finally
         {

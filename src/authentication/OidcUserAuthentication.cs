@@ -426,6 +426,7 @@ internal class OidcUserAuthentication : IUserAuthentication
 			catch (SystemException ex)
 			{
 				log.Error("Refreshing token unsuccessful", ex);
+				numFailedRefreshAttempts++;
 			}
 		}
 
