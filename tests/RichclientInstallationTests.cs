@@ -76,6 +76,22 @@ public class RichclientInstallationTests
         Assert.Null(await ZipUtils.ExtractZip(zipFile, Paths.GetInstallationPath("BOMB")));
         Assert.False(Directory.Exists(Paths.GetInstallationPath("BOMB")));
 
+        // over 2 GiB in all, compressed about 48:1
+        string large = Path.Combine(TestEnvironment.DataDirectory, "large.zip");
+        using (ZipArchive zip = ZipFile.Open(large, ZipArchiveMode.Create))
+        using (Stream entry = zip.CreateEntry("large.bin", CompressionLevel.Fastest).Open())
+        {
+            byte[] block = new byte[48 * 1024];
+            Random.Shared.NextBytes(block.AsSpan(0, 1024));
+            for (int i = 0; i < 44_000; i++)
+            {
+                entry.Write(block);
+            }
+        }
+        Assert.Null(await ZipUtils.ExtractZip(large, Paths.GetInstallationPath("LARGE")));
+        Assert.False(Directory.Exists(Paths.GetInstallationPath("LARGE")));
+        File.Delete(large);
+
         string occupied = Path.Combine(TestEnvironment.DataDirectory, "occupied");
         File.WriteAllText(occupied, "no archive");
         Assert.Null(await ZipUtils.ExtractZip(CreateRichclientZip(), occupied));

@@ -79,7 +79,7 @@ namespace Launcher.util
             // Text is as compressable as 7:1, so we'll chose 75:1 as our cap. Lots of sources say go as high as 1000:1 though. We've just chosen a conservative limit.
             double MaxCompressionRatio = 75;
 
-            int TotalUncompressedBytesExtracted = 0;
+            long TotalUncompressedBytesExtracted = 0;
             int TotalFilesSafelyScanned = 0;
 
             using (FileStream FStream = new FileStream(zipFilePath, FileMode.Open))
@@ -95,7 +95,7 @@ namespace Launcher.util
                         using (Stream UncompressedZipEntry = CompressedZipEntry.Open())
                         {
                             byte[] Buffer = new byte[1024]; // ~1KB
-                            int BytesScanned = 0;
+                            long BytesScanned = 0;
                             int IterationBytesRead = 0;
 
                             do
