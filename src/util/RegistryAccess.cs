@@ -16,7 +16,7 @@ public static class RegistryAccess
             RegistryKey softwareRegKey = Registry.LocalMachine.OpenSubKey(key);
             if (softwareRegKey != null)
             {
-                RegistryKey keyForSoftware = SearchSoftwareInRegistryKey(softwareRegKey, softwareDisplayName, softwareDisplayVersion);
+                using RegistryKey keyForSoftware = SearchSoftwareInRegistryKey(softwareRegKey, softwareDisplayName, softwareDisplayVersion);
                 if (keyForSoftware != null)
                 {
                     software_found = true;
@@ -36,7 +36,7 @@ public static class RegistryAccess
             RegistryKey softwareRegKey = Registry.LocalMachine.OpenSubKey(key);
             if (softwareRegKey != null)
             {
-                RegistryKey keyForSoftware = SearchSoftwareInRegistryKey(softwareRegKey, softwareDisplayName);
+                using RegistryKey keyForSoftware = SearchSoftwareInRegistryKey(softwareRegKey, softwareDisplayName);
                 if (keyForSoftware != null)
                 {
                     string version = keyForSoftware.GetValue(LauncherConstants.KEY_DISPLAY_VERSION) as string;
@@ -57,7 +57,7 @@ public static class RegistryAccess
             RegistryKey softwareRegKey = Registry.LocalMachine.OpenSubKey(key);
             if (softwareRegKey != null)
             {
-                RegistryKey keyForSoftware = SearchSoftwareInRegistryKey(softwareRegKey, softwareDisplayName);
+                using RegistryKey keyForSoftware = SearchSoftwareInRegistryKey(softwareRegKey, softwareDisplayName);
                 if (keyForSoftware != null)
                 {
                     string uninstall = keyForSoftware.GetValue(LauncherConstants.KEY_UNINSTALL_STRING) as string;
@@ -95,6 +95,7 @@ public static class RegistryAccess
                     break;
                 }
             }
+            subKey.Close();
         }
 
         key.Close();

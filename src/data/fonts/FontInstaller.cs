@@ -206,7 +206,7 @@ namespace Launcher.data.fonts
             log.InfoFormat("System-wide installation of {0} fonts started", toInstall.Count);
             try
             {
-                Process? process = Process.Start(startInfo);
+                using Process? process = Process.Start(startInfo);
                 process?.WaitForExit(600000);
             }
             catch (Win32Exception e)

@@ -56,10 +56,21 @@ namespace Launcher.util.process
         {
             List<Process> children = new List<Process>();
             string query = string.Format("Select * From Win32_Process Where ParentProcessID={0}", process.Id);
-            ManagementObjectSearcher mos = new ManagementObjectSearcher(query);
-            foreach (ManagementObject result in mos.Get())
+            using ManagementObjectSearcher mos = new ManagementObjectSearcher(query);
+            using ManagementObjectCollection results = mos.Get();
+            foreach (ManagementObject result in results)
             {
-                children.Add(Process.GetProcessById(Convert.ToInt32(result["ProcessID"])));
+                using (result)
+                {
+                    try
+                    {
+                        children.Add(Process.GetProcessById(Convert.ToInt32(result["ProcessID"])));
+                    }
+                    catch (ArgumentException)
+                    {
+                        // the child process has exited since the query
+                    }
+                }
             }
             return children;
         }
