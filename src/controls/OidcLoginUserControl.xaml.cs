@@ -1,4 +1,5 @@
 using Launcher.authentication;
+using Launcher.controls.dialogs;
 using Launcher.data.persistent;
 using Launcher.util;
 using log4net;
@@ -62,17 +63,26 @@ namespace Launcher.controls
         {
             log.InfoFormat("Login at OIDC Provider {0}", oidcConfig.OpenIdConfigurationUrl);
 
-            string? authorizeUrl = await OidcUserAuthentication.Instance.PrepareOidcAuth(oidcConfig);
-
-            if (authorizeUrl == null)
+            try
             {
+                string? authorizeUrl = await OidcUserAuthentication.Instance.PrepareOidcAuth(oidcConfig);
+
+                if (authorizeUrl == null)
+                {
+                    return;
+                }
+
+                OidcUserAuthentication.Instance.OnLogout += HandleOnLogout;
+                OidcUserAuthentication.Instance.OnRedirectOccured += HandleOnRedirect;
+
+                await NavigateToUrl(authorizeUrl);
+            }
+            catch (Exception e)
+            {
+                log.Error("OIDC login could not be started", e);
+                await LauncherDialogs.Instance.ShowErrorMessage(Properties.Resources.OidcProviderUnavailableTitle, e.Message, true);
                 return;
             }
-
-            OidcUserAuthentication.Instance.OnLogout += HandleOnLogout;
-            OidcUserAuthentication.Instance.OnRedirectOccured += HandleOnRedirect;
-
-            await NavigateToUrl(authorizeUrl);
 
             try
             {

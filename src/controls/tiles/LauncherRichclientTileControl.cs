@@ -1008,7 +1008,9 @@ namespace Launcher.controls.tiles
                 else if (tileConfig.AllowedXmaxVersions.Length > 0 && !Array.Exists(tileConfig.AllowedXmaxVersions, element => element.Equals(xmaxVersion)))
                 {
                     log.InfoFormat("XMAX version '{0}' not in tile configuration ({1})", xmaxVersion, string.Join(", ", tileConfig.AllowedXmaxVersions));
-                    if (string.Compare(xmaxVersion, tileConfig.AllowedXmaxVersions[0]) > 0)
+                    if (Version.TryParse(xmaxVersion, out Version? installedVersion) && Version.TryParse(tileConfig.AllowedXmaxVersions[0], out Version? allowedVersion)
+                        ? installedVersion > allowedVersion
+                        : string.Compare(xmaxVersion, tileConfig.AllowedXmaxVersions[0]) > 0)
                     {
                         log.InfoFormat("XMAX state: {0}", XmaxState.INSTALLED_VERSION_HIGHER);
                         return XmaxState.INSTALLED_VERSION_HIGHER;
@@ -1044,7 +1046,7 @@ namespace Launcher.controls.tiles
                         {
                             object content = base.Content;
                             base.Content = GenerateWorkingIndicator(Properties.Resources.UninstallingXmaxText);
-                            UninstallXmax(productKey);
+                            await Task.Run(() => UninstallXmax(productKey));
                             base.Content = content;
                             currentXmaxState = DetectXmaxState();
                             switch (currentXmaxState)
@@ -1109,7 +1111,7 @@ namespace Launcher.controls.tiles
                     if (msiFilesInFolder.Length == 1)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
-                        InstallXmax(msiFilesInFolder);
+                        await Task.Run(() => InstallXmax(msiFilesInFolder));
                         await UpdateRichclientState();
                     }
                     else
@@ -1232,7 +1234,7 @@ namespace Launcher.controls.tiles
             {
                 object content = base.Content;
                 base.Content = GenerateWorkingIndicator(Properties.Resources.UninstallingXmaxText);
-                UninstallXmax(productKey);
+                await Task.Run(() => UninstallXmax(productKey));
                 base.Content = content;
                 currentXmaxState = DetectXmaxState();
             }
